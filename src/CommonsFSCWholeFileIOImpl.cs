@@ -1457,7 +1457,7 @@ namespace com.garsato.fms.servercache.proxy
 
                     // The byte count in Content-Length is both the progress total and the check
                     // for a complete download, so a reply without it is treated as an error.
-                    string lenString = method.GetResponseHeader("Content-Length").getValue();
+                    string lenString = method.GetResponseHeader("Content-Length")?.getValue();
                     if(lenString == null)
                     {
                         throw new Exception("Missing Content-Length");

@@ -125,7 +125,11 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
             {
                 return null;
             }
-            string headerValue = this.response.GetResponseHeader(headerName);
+            string headerValue = this.response.Headers[headerName];
+            if (headerValue == null)
+            {
+                return null;
+            }
             return new Header(headerName, headerValue);
         }
 

@@ -166,6 +166,9 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                         Console.WriteLine(ex.GetType().Name + " Message: " + ex.Message);
                         Console.WriteLine(ex.StackTrace);
                     }
+                    // A half-written request, such as one cancelled from the progress
+                    // callback, is aborted so that its connection is freed for the next request.
+                    Request.Abort();
                     throw ex;
                 }
                 catch (Exception ex)
