@@ -39,7 +39,7 @@ namespace com.garsato.fms.servercache.proxy.tests
         [Fact]
         public void ClientErrorGivesEnglishSentenceWithItsParameters()
         {
-            CommonsFSCWholeFileIOImpl io = new CommonsFSCWholeFileIOImpl(false);
+            CommonsFSCWholeFileIOImpl io = ServerTests.NewClient();
             string servers = FSCConstants.formatStringArray(new string[] { "http://a", "http://b" }, true);
             FSCException e = new FSCException(io.GetLocalizer(), servers,
                 FSCConstants.ERROR_ALL_SERVERS_FAILED_1.httpCode,
