@@ -125,10 +125,13 @@ namespace com.garsato.fms.servercache.proxy
                     // if we are a LF preceded by a CR
                     if (lastByteWasCR == true)
                     {
-                        // prevOff skips past the LF here, but nothing is written for this CRLF.
-                        // The data before the CR and the terminator are emitted only when a later
-                        // bare LF or the tail write copies the range, and that range still
-                        // includes the CR byte.
+                        // The line's bytes, less the CR, and destLineTermBytes replace the CRLF.
+                        if ((i - 1 - prevOff) > 0)
+                        {
+                            buffer.Write(ba, prevOff, i - 1 - prevOff);
+                        }
+                        buffer.Write(destLineTermBytes, 0, destLineTermBytes.Length);
+                        haveCompleteLine = true;
                         prevOff = i + 1; // remove CR - we will output destLineTermBytes instead
                         lastByteWasCR = false;
                         NumCRLFs -= 1;
@@ -220,15 +223,16 @@ namespace com.garsato.fms.servercache.proxy
                 }
                 else
                 {
-                    // GetBuffer returns the whole backing array, which can be longer than the
-                    // data. Only buffer.Length bytes are written.
-                    byte[] bb = buffer.GetBuffer();  // this buffer may be larger than the data - i.e., bb.length >= buffer.length()
+                    // The buffered bytes are converted from srcEncoding to destEncoding, and
+                    // destBytes counts the converted bytes.
+                    byte[] bb = Encoding.Convert(Encoding.GetEncoding(srcEncoding), Encoding.GetEncoding(destEncoding),
+                                                 buffer.GetBuffer(), 0, (int)buffer.Length);
                     if (outStream != null)
                     {
-                        outStream.Write(bb, 0, (int)buffer.Length);
+                        outStream.Write(bb, 0, bb.Length);
                         outStream.Flush();
                     }
-                    destBytes += buffer.Length;
+                    destBytes += bb.Length;
                 }
                 // A fresh MemoryStream replaces the old one instead of resetting it, so the old
                 // backing array is not reused.

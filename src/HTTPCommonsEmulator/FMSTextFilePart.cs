@@ -58,7 +58,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                     if (stream != null)
                     {
                         stream.Flush();
-                        this.dataLength = new Long(stream.DestBytes);
+                        this.dataLength = new Long(stream.DestBytes + base.FileHeaderLength());
                     }
                     else
                     {
@@ -84,11 +84,9 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
             this.destLineTerm = destinationLineTerm;
         }
 
-        /// <summary>
-        /// No file header is written here, unlike the base class.
-        /// </summary>
         public override void SendData(Stream outs)
         {
+            base.SendFileHeader(outs);
             if (this.LengthOfData() == 0L)
             {
                 if ((this.progressInd != null) && !this.progressInd.ReportProgress(this.clientObj, this.progressMsg, 0L, this.dataLength.value, this.progressCurrentFile, this.progressTotalFiles))
