@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using com.garsato.fms.servercache.stub;
 using log4net;
@@ -284,6 +285,46 @@ namespace com.garsato.fms.servercache.proxy.tests
             FSCException all = Assert.Throws<FSCException>(() => io.Upload(null, null, null, down, WriteTicket, file, null));
             Assert.Equal(-9502, all.ErrorCode);
             Assert.Contains(down[0] + "," + down[1], all.getMessage());
+        }
+
+        private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
+        private const string Text = "Caf\u00e9 one\r\nline two\r\n\r\nd\u00e9j\u00e0 four";
+
+        [Fact]
+        public void TextUploadIsRecodedForTransport()
+        {
+            string[] url = { StartServer().Url };
+
+            string volume = io.Upload(null, null, null, url, "V100%3B%3BT%3BUTF-8%3B%0A",
+                                      NewFile("latin1.txt", Latin1.GetBytes(Text)), "ISO-8859-1");
+
+            Assert.Equal(Encoding.UTF8.GetBytes(Text.Replace("\r\n", "\n")), File.ReadAllBytes(StorePath(volume)));
+        }
+
+        [Fact]
+        public void TextDownloadIsRecodedToTheCallersEncoding()
+        {
+            string[] url = { StartServer().Url };
+            string volume = io.Upload(null, null, null, url, WriteTicket,
+                                      NewFile("utf8.txt", Encoding.UTF8.GetBytes(Text.Replace("\r\n", "\n"))), null);
+            string copy = Path.Combine(dir, "copy.txt");
+
+            io.Download(null, null, null, url, "V100%3B" + volume + "%3BT%3BUTF-8%3B%0A", copy, "ISO-8859-1");
+
+            Assert.Equal(Latin1.GetBytes(Text), File.ReadAllBytes(copy));
+        }
+
+        [Fact]
+        public void TextDownloadKeepsEveryCrlfLine()
+        {
+            string[] url = { StartServer().Url };
+            byte[] data = Encoding.ASCII.GetBytes("ab\r\ncd\r\nef");
+            string volume = io.Upload(null, null, null, url, WriteTicket, NewFile("crlf.txt", data), null);
+            string copy = Path.Combine(dir, "copy.txt");
+
+            io.Download(null, null, null, url, "V100%3B" + volume + "%3BT", copy, null);
+
+            Assert.Equal(data, File.ReadAllBytes(copy));
         }
 
         [Fact]

@@ -196,6 +196,11 @@ namespace com.garsato.fms.servercache.stub
                 }
             }
 
+            if (fileIndexes.Count < ticketIndexes.Count)
+            {
+                throw new FscError(FSCConstants.ERROR_GENERAL_EXCEPTION_1, FSCConstants.ERROR_GENERAL_EXCEPTION_1.GetLocalizableMsg(
+                                   "no " + FSCConstants.FMS_FORMPART_FILEDATA + " part"), ticketIndexes[fileIndexes.Count]);
+            }
             for (int i = 0; i < fileIndexes.Count; i++)
             {
                 results.Add(FSCConstants.FMS_FORMPART_RESULT_UPLOAD_SUCCESS_DEST + CRLF + NewVolume(parts[fileIndexes[i]].Value));
