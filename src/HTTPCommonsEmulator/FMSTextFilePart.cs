@@ -22,8 +22,8 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
 
         /// <summary>
         /// Computes the length by running the whole file through an encoder with no output stream
-        /// and counting the bytes it would produce, so the file is read twice in all. The result is
-        /// cached.
+        /// and counting the bytes it would produce, plus the part header, so the file is read twice
+        /// in all. The result is cached.
         /// </summary>
         public override long LengthOfData()
         {
