@@ -44,6 +44,12 @@ namespace com.garsato.fms.servercache.proxy
         /// of the next are still treated as one CRLF pair.
         /// </summary>
         private bool lastByteWasCR = false;
+        /// <summary>
+        /// A CR that ends a Write is held back, not copied out with the tail. The next Write turns
+        /// it into destLineTermBytes when it begins with LF and writes it first otherwise; Flush
+        /// writes it when the data ends there.
+        /// </summary>
+        private bool heldCR = false;
         private bool haveCompleteLine = false;
         private bool sameEncodings = true;
 
@@ -104,6 +110,12 @@ namespace com.garsato.fms.servercache.proxy
                 return;
             }
 
+            if (heldCR && ba[off] != LF)
+            {
+                buffer.WriteByte(CR);
+            }
+            heldCR = false;
+
             int prevOff = off;
 
             int maxOffAndLen = off + len;
@@ -112,8 +124,8 @@ namespace com.garsato.fms.servercache.proxy
                 // if byte being examined is a Carriage Return (CR)
                 if (ba[i] == CR)
                 {
-                    // A CR is never copied on its own. It is dropped from the output unless a
-                    // following LF turns the pair into destLineTermBytes.
+                    // A CR is not copied here. A following LF turns the pair into
+                    // destLineTermBytes; a lone CR goes out with the bytes after it.
                     lastByteWasCR = true;
                     NumCRLFs += 1;
                     continue;
@@ -167,12 +179,16 @@ namespace com.garsato.fms.servercache.proxy
 
             // write any left over data
             srcBytes += len;
+            if (lastByteWasCR)
+            {
+                maxOffAndLen--; // hold back the CR that ends this write - see heldCR
+            }
 
             // if the encodings are the same
             if (sameEncodings)
             {
                 // With matching encodings, the remaining tail is buffered and flushed on every
-                // call, so no data is held back between writes.
+                // call, so only a held CR stays back between writes.
                 if ((maxOffAndLen - prevOff) > 0)
                 {
                     // just write it out directly without going through a StreamWriter, for speed
@@ -180,6 +196,7 @@ namespace com.garsato.fms.servercache.proxy
                 }
                 // and we are done - nothing left to write!
                 Flush();
+                heldCR = lastByteWasCR;
                 return;
             }
 
@@ -195,6 +212,7 @@ namespace com.garsato.fms.servercache.proxy
             {
                 buffer.Write(ba, prevOff, maxOffAndLen - prevOff);
             }
+            heldCR = lastByteWasCR;
 
             // end of write() method
         }
@@ -210,6 +228,11 @@ namespace com.garsato.fms.servercache.proxy
 
         public override void Flush()
         {
+            if (heldCR)
+            {
+                buffer.WriteByte(CR);
+                heldCR = false;
+            }
             if (buffer.Length > 0)
             {
                 if (sameEncodings)

@@ -294,11 +294,13 @@ namespace com.garsato.fms.servercache.proxy.tests
         public void TextUploadIsRecodedForTransport()
         {
             string[] url = { StartServer().Url };
+            // The file is read 0x4000 bytes at a time: this CRLF has its CR at 16383 and its LF at 16384.
+            string text = Text + new string('x', 16383 - Text.Length) + "\r\n" + Text;
 
             string volume = io.Upload(null, null, null, url, "V100%3B%3BT%3BUTF-8%3B%0A",
-                                      NewFile("latin1.txt", Latin1.GetBytes(Text)), "ISO-8859-1");
+                                      NewFile("latin1.txt", Latin1.GetBytes(text)), "ISO-8859-1");
 
-            Assert.Equal(Encoding.UTF8.GetBytes(Text.Replace("\r\n", "\n")), File.ReadAllBytes(StorePath(volume)));
+            Assert.Equal(Encoding.UTF8.GetBytes(text.Replace("\r\n", "\n")), File.ReadAllBytes(StorePath(volume)));
         }
 
         [Fact]
