@@ -10,13 +10,18 @@ namespace com.garsato.fms.servercache.proxy
     /// log4net logger that drops every message and reports every level as disabled, so debug dumps
     /// guarded by IsDebugEnabled never run.
     /// </summary>
-    public class NoOpLog : ILog, ILoggerWrapper
+    public class NoOpLog : ILog, ILoggerWrapper, ILogger
     {
         /// <summary>
-        /// Returns a new instance on each read; the cast to ILogger needs NoOpLog to implement
-        /// ILogger, which this class does not declare.
+        /// Returns a new instance on each read; as an ILogger it too drops every event.
         /// </summary>
         public ILogger Logger => (ILogger)new NoOpLog();
+
+        public string Name => nameof(NoOpLog);
+        public ILoggerRepository Repository => null;
+        public bool IsEnabledFor(Level level) => false;
+        public void Log(Type callerStackBoundaryDeclaringType, Level level, object message, Exception exception) {}
+        public void Log(LoggingEvent logEvent) {}
 
         public bool IsDebugEnabled => false;
         public bool IsErrorEnabled => false;

@@ -340,6 +340,7 @@ namespace com.garsato.fms.servercache.proxy.tests
             {
                 NewClient().Init("127.0.0.1", new string[] { "http://fsc1" }, null);
                 Assert.Contains(appender.GetEvents(), e => e.Level == Level.Info && e.RenderedMessage.StartsWith("Direct assignment FSCs: {http://fsc1}"));
+                Assert.False(((ILoggerWrapper)new NoOpLog()).Logger.IsEnabledFor(Level.Error));
             }
             finally
             {
