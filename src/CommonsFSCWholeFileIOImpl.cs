@@ -1554,8 +1554,8 @@ namespace com.garsato.fms.servercache.proxy
                     if(localFile.Exists)
                     {
                         localFile.Delete();
-                        bool verifyDelete = localFile.Exists;
-                        if(!(verifyDelete) && FSCConstants.Logger.IsWarnEnabled)
+                        bool verifyDelete = File.Exists(fullPathToFile);
+                        if(verifyDelete && FSCConstants.Logger.IsWarnEnabled)
                         {
                             FSCConstants.Logger.Warn("Unable to delete truncated file: " + fullPathToFile);
                         }
@@ -1596,8 +1596,8 @@ namespace com.garsato.fms.servercache.proxy
                 }
 
                 // The connection is released and the file stream closed on every path, including
-                // cancel and errors. An error in closing the stream is only written to the
-                // console.
+                // cancel and errors. An error in closing the stream, such as a full disk when its
+                // last bytes are written, fails the download unless an error is already recorded.
                 if(fos != null)
                 {
                     try
@@ -1609,6 +1609,14 @@ namespace com.garsato.fms.servercache.proxy
                     {
                         Console.WriteLine(e.Message);
                         Console.WriteLine(e.StackTrace);
+                        if(caughtException == null)
+                        {
+                            caughtException = new FSCException(localizer, fscServerURI,
+                                FSCConstants.ERROR_GENERAL_EXCEPTION_1.httpCode,
+                                FSCConstants.ERROR_GENERAL_EXCEPTION_1.GetLocalizableMsg(e.Message));
+                            caughtException.ErrorCode = FSCConstants.ERROR_GENERAL_EXCEPTION_1.errorCode;
+                            caughtException.ErrorIndex = 0;
+                        }
                     }
                 }
             }
@@ -1630,8 +1638,8 @@ namespace com.garsato.fms.servercache.proxy
                     try
                     {
                         localFile.Delete();
-                        bool verifyDeleted = localFile.Exists;
-                        if(!(verifyDeleted) && FSCConstants.Logger.IsWarnEnabled)
+                        bool verifyDeleted = File.Exists(fullPathToFile);
+                        if(verifyDeleted && FSCConstants.Logger.IsWarnEnabled)
                         {
                             FSCConstants.Logger.Warn("Unable to delete truncated file: " + fullPathToFile);
                         }
@@ -2606,6 +2614,7 @@ namespace com.garsato.fms.servercache.proxy
         {
             int returnCode = -1; 
             FSCException originalError = null;
+            long bytesWritten = 0;
 
 
             string serverURLString;
@@ -2651,9 +2660,8 @@ namespace com.garsato.fms.servercache.proxy
                     if (FSCConstants.Logger.IsInfoEnabled) { FSCConstants.Logger.Info("Download HTTP status OK."); }
                     Stream inputStream = method.GetResponseBodyAsStream();
 
-                    // The stream is read to its end; no Content-Length check or progress report is
-                    // done. Bytes already written to downloadStream stay there if a later server
-                    // is tried.
+                    // The stream is read to its end, and no progress report is done. A stream that
+                    // ends before Content-Length bytes, when the header is present, is an error.
                     while(true)
                     {
                         readCount = inputStream.Read(fileData, 0, fileData.Length);
@@ -2662,6 +2670,12 @@ namespace com.garsato.fms.servercache.proxy
                             break;
                         }
                         downloadStream.Write(fileData, 0, readCount);
+                        bytesWritten += readCount;
+                    }
+                    string lenString = method.GetResponseHeader("Content-Length")?.getValue();
+                    if((lenString != null) && (bytesWritten != long.Parse(lenString)))
+                    {
+                        throw new IOException("Unexpected end of file.");
                     }
                 }
                 else if (returnCode != HTTPCommonsEmulator.HttpStatus.SC_NO_CONTENT)
@@ -2677,6 +2691,12 @@ namespace com.garsato.fms.servercache.proxy
             {
                 if (FSCConstants.Logger.IsErrorEnabled) { FSCConstants.Logger.Error("Exception: " + e.Message); }
                 originalError = GenerateFSCException(e, fscServerURI, method);
+                // Bytes already written to downloadStream can't be taken back, so the error is
+                // final: another server's reply would be appended after them.
+                if (bytesWritten > 0)
+                {
+                    originalError.ErrorCode = FSCConstants.ERROR_GENERAL_EXCEPTION_1.errorCode;
+                }
             }
             finally
             {

@@ -249,6 +249,28 @@ namespace com.garsato.fms.servercache.proxy.tests
             FSCException unknown = Assert.Throws<FSCException>(() =>
                 io.Upload(null, url, "X200%3B%3BB", new MemoryStream(data), data.Length));
             Assert.Equal(-9004, unknown.ErrorCode);
+
+            // A server that drops the connection after 1000 bytes: the bytes already in the
+            // caller's stream can't be taken back, so the next server is not tried.
+            TcpListener dropping = new TcpListener(IPAddress.Loopback, 0);
+            dropping.Start();
+            new Thread(() =>
+            {
+                using (TcpClient connection = dropping.AcceptTcpClient())
+                {
+                    NetworkStream stream = connection.GetStream();
+                    stream.Read(new byte[8192], 0, 8192);
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + data.Length + "\r\n\r\n");
+                    stream.Write(head, 0, head.Length);
+                    stream.Write(data, 0, 1000);
+                }
+            }) { IsBackground = true }.Start();
+            string[] droppingFirst = { "http://127.0.0.1:" + ((IPEndPoint)dropping.LocalEndpoint).Port, url[0] };
+            MemoryStream partial = new MemoryStream();
+            FSCException dropped = Assert.Throws<FSCException>(() => io.Download(null, droppingFirst, ReadTicket(volume), partial));
+            dropping.Stop();
+            Assert.Equal(-9008, dropped.ErrorCode);
+            Assert.Equal(1000, partial.Length);
         }
 
         [Fact]
