@@ -70,6 +70,10 @@ namespace com.garsato.fms.servercache.proxy
         /// </summary>
         public string[] GetLocalizedMessages()
         {
+            if (this.localizedMessages == null)
+            {
+                this.localizedMessages = new string[this.rawMessages.Length];
+            }
             for (int i = 0; i < this.errorcodes.Length; i++)
             {
                 if (this.errorcodes[i] != 0)

@@ -5,7 +5,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
 
     /// <summary>
     /// Streams caller-supplied data of unknown origin. The declared length relies on the length the
-    /// caller passes, which defaults to -1 when none is given.
+    /// caller passes; when none is given (-1), it is what remains of the stream.
     /// </summary>
     public class FMSStreamPart : FilePartBase
     {
@@ -37,8 +37,9 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                 {
                     Console.WriteLine("File filename = " + this.Filename + ", header filelength = " + num + ", file filelength = " + this.filelength);
                 }
-                // With the -1 default this comes to one byte less than the header length.
-                this.datafilelength = new Long(this.filelength + base.FileHeaderLength());
+                // With the -1 default, SendData sends the rest of the stream, so that is its length.
+                long length = (this.filelength < 0L) ? (this.inStream.Length - this.inStream.Position) : this.filelength;
+                this.datafilelength = new Long(length + base.FileHeaderLength());
             }
             return this.datafilelength.value;
         }

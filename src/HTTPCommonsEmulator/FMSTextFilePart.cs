@@ -32,6 +32,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                 byte[] buffer = new byte[BUFF_SIZE];
                 FMSEncodingStream stream = null;
                 FileStream stream2 = null;
+                bool complete = false;
                 try
                 {
                     try
@@ -43,6 +44,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                         {
                             stream.Write(buffer, 0, num);
                         }
+                        complete = true;
                     }
                     catch (IOException exception)
                     {
@@ -53,14 +55,14 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                 }
                 finally
                 {
-                    // A failure before the encoder was created leaves the length cached as 0, and
-                    // later calls return that 0 without retrying.
-                    if (stream != null)
+                    // Only a complete read is cached, so after a failure a later call, such as the
+                    // request's retry, reads the file again.
+                    if (complete && (stream != null))
                     {
                         stream.Flush();
                         this.dataLength = new Long(stream.DestBytes + base.FileHeaderLength());
                     }
-                    else
+                    else if (complete)
                     {
                         this.dataLength = new Long(0L);
                     }

@@ -134,6 +134,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
         public static string getContentValue(string valueName, string targetStr)
         {
             string str = null;
+            int skip = 2;
             try
             {
                 string str2 = valueName.ToLower() + "=";
@@ -171,14 +172,15 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                     if (index == -1)
                     {
                         index = str4.IndexOf(str3);
+                        skip = 1; // no space follows the colon
                     }
                 }
                 if (index > -1)
                 {
                     int num2 = -1;
-                    // Skips the name plus one separator character, plus the single space after it.
-                    // For name="x" this is 4 + 2 characters from the '; ' position.
-                    index += valueName.Length + 2;
+                    // Skips the name plus one separator character, plus the single space after it
+                    // where there is one. For name="x" this is 4 + 2 characters from the '; ' position.
+                    index += valueName.Length + skip;
                     if (targetStr[index].Equals('"'))
                     {
                         index++;

@@ -71,7 +71,8 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                 }
                 else
                 {
-                    this.request.Headers.Add(header.Name);
+                    // The one-argument Add takes a "name:value" line; a null value is sent empty.
+                    this.request.Headers.Add(header.Name + ":");
                 }
             }
             return 0;
