@@ -100,7 +100,7 @@ namespace com.garsato.fms.servercache.proxy
             {
                 throw new ArgumentNullException();
             }
-            else if ((off < 0) || (off > ba.Length - 0) || (len < 0) ||
+            else if ((off < 0) || (off > ba.Length) || (len < 0) ||
                       ((off + len) > ba.Length) || ((off + len) < 0))
             {
                 throw new ArgumentOutOfRangeException();

@@ -33,13 +33,13 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
         {
             if (this.dataLength == null)
             {
-                long num2 = base.FileHeaderLength();
-                long length = GetSource().Length;
+                long headerLength = base.FileHeaderLength();
+                long fileLength = GetSource().Length;
                 if (FSCConstants.Logger.IsDebugEnabled)
                 {
-                    Console.WriteLine("File filename = " + GetSource().Filename + ", header length = " + num2 + ", file length = " + length);
+                    Console.WriteLine("File filename = " + GetSource().Filename + ", header length = " + headerLength + ", file length = " + fileLength);
                 }
-                this.dataLength = new Long(GetSource().Length + base.FileHeaderLength());
+                this.dataLength = new Long(fileLength + headerLength);
             }
             return this.dataLength.value;
         }
@@ -68,46 +68,42 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
             {
                 if ((this.progressInd != null) && !this.progressInd.ReportProgress(this.clientObj, this.progressMsg, 0L, this.dataLength.value, this.progressCurrentFile, this.progressTotalFiles))
                 {
-                    IOException exception = new IOException("User Cancel", this.cancelEx);
-                    throw exception;
+                    throw new IOException("User Cancel", this.cancelEx);
                 }
             }
             else
             {
-                long data = 0L;
-                DateTime now = DateTime.Now;
-                DateTime time2 = now.AddMilliseconds((double) this.statusMsIntreval);
+                long bytesSent = 0L;
+                DateTime nextReport = DateTime.Now.AddMilliseconds(this.statusMsIntreval);
                 byte[] buffer = new byte[BUFF_SIZE];
                 Stream stream = this.GetSource().CreateInputStream();
                 try
                 {
-                    int num2;
+                    int count;
                     // Read never returns a negative value, so the byte count compared to the file
                     // length is what ends the loop.
-                    while (((num2 = stream.Read(buffer, 0, buffer.Length)) >= 0) && (data < this.fileToUpload.Length))
+                    while (((count = stream.Read(buffer, 0, buffer.Length)) >= 0) && (bytesSent < this.fileToUpload.Length))
                     {
-                        if ((this.progressInd != null) && (DateTime.Now >= time2))
+                        if ((this.progressInd != null) && (DateTime.Now >= nextReport))
                         {
-                            if (!this.progressInd.ReportProgress(this.clientObj, this.progressMsg, data, this.dataLength.value, this.progressCurrentFile, this.progressTotalFiles))
+                            if (!this.progressInd.ReportProgress(this.clientObj, this.progressMsg, bytesSent, this.dataLength.value, this.progressCurrentFile, this.progressTotalFiles))
                             {
-                                IOException exception2 = new IOException("User Cancel", this.cancelEx);
-                                throw exception2;
+                                throw new IOException("User Cancel", this.cancelEx);
                             }
-                            time2 = DateTime.Now.AddMilliseconds((double) this.statusMsIntreval);
+                            nextReport = DateTime.Now.AddMilliseconds(this.statusMsIntreval);
                         }
                         if (FSCConstants.Logger.IsDebugEnabled)
                         {
-                            Console.Write("<file size = " + num2 + ">");
+                            Console.Write("<file size = " + count + ">");
                         }
-                        outs.Write(buffer, 0, num2);
-                        data += num2;
+                        outs.Write(buffer, 0, count);
+                        bytesSent += count;
                     }
                     // A final report with the byte count is always made after the loop, so the
                     // indicator sees the last progress value.
-                    if ((this.progressInd != null) && !this.progressInd.ReportProgress(this.clientObj, this.progressMsg, data, this.dataLength.value, this.progressCurrentFile, this.progressTotalFiles))
+                    if ((this.progressInd != null) && !this.progressInd.ReportProgress(this.clientObj, this.progressMsg, bytesSent, this.dataLength.value, this.progressCurrentFile, this.progressTotalFiles))
                     {
-                        IOException exception3 = new IOException("User Cancel", this.cancelEx);
-                        throw exception3;
+                        throw new IOException("User Cancel", this.cancelEx);
                     }
                 }
                 finally

@@ -32,14 +32,14 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
         {
             if (this.datafilelength == null)
             {
-                long num = base.FileHeaderLength();
+                long headerLength = base.FileHeaderLength();
                 if (FSCConstants.Logger.IsDebugEnabled)
                 {
-                    Console.WriteLine("File filename = " + this.Filename + ", header filelength = " + num + ", file filelength = " + this.filelength);
+                    Console.WriteLine("File filename = " + this.Filename + ", header filelength = " + headerLength + ", file filelength = " + this.filelength);
                 }
                 // With the -1 default, SendData sends the rest of the stream, so that is its length.
                 long length = (this.filelength < 0L) ? (this.inStream.Length - this.inStream.Position) : this.filelength;
-                this.datafilelength = new Long(length + base.FileHeaderLength());
+                this.datafilelength = new Long(length + headerLength);
             }
             return this.datafilelength.value;
         }

@@ -9,7 +9,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
     /// </summary>
     public class FMSTextFilePart : FMSFilePart
     {
-        private static int BUFF_SIZE = 0x4000;
+        private static int BUFF_SIZE = FMSEncodingStream.DEFAULT_BUFFER_SIZE;
         protected string destEncoding;
         protected string destLineTerm;
         protected Long dataLength;
@@ -30,19 +30,19 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
             if (this.dataLength == null)
             {
                 byte[] buffer = new byte[BUFF_SIZE];
-                FMSEncodingStream stream = null;
-                FileStream stream2 = null;
+                FMSEncodingStream encoder = null;
+                FileStream fileStream = null;
                 bool complete = false;
                 try
                 {
                     try
                     {
-                        int num;
-                        stream = new FMSEncodingStream(null, this.srcEncoding, this.destEncoding, this.destLineTerm);
-                        stream2 = new FileStream(this.fileToUpload.FullName, FileMode.Open, FileAccess.Read);
-                        while ((num = stream2.Read(buffer, 0, buffer.Length)) > 0)
+                        int count;
+                        encoder = new FMSEncodingStream(null, this.srcEncoding, this.destEncoding, this.destLineTerm);
+                        fileStream = new FileStream(this.fileToUpload.FullName, FileMode.Open, FileAccess.Read);
+                        while ((count = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                         {
-                            stream.Write(buffer, 0, num);
+                            encoder.Write(buffer, 0, count);
                         }
                         complete = true;
                     }
@@ -57,18 +57,18 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                 {
                     // Only a complete read is cached, so after a failure a later call, such as the
                     // request's retry, reads the file again.
-                    if (complete && (stream != null))
+                    if (complete && (encoder != null))
                     {
-                        stream.Flush();
-                        this.dataLength = new Long(stream.DestBytes + base.FileHeaderLength());
+                        encoder.Flush();
+                        this.dataLength = new Long(encoder.DestBytes + base.FileHeaderLength());
                     }
                     else if (complete)
                     {
                         this.dataLength = new Long(0L);
                     }
-                    if (stream2 != null)
+                    if (fileStream != null)
                     {
-                        stream2.Close();
+                        fileStream.Close();
                     }
                 }
             }
@@ -93,52 +93,48 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
             {
                 if ((this.progressInd != null) && !this.progressInd.ReportProgress(this.clientObj, this.progressMsg, 0L, this.dataLength.value, this.progressCurrentFile, this.progressTotalFiles))
                 {
-                    IOException exception = new IOException("User Cancel", this.cancelEx);
-                    throw exception;
+                    throw new IOException("User Cancel", this.cancelEx);
                 }
             }
             else
             {
                 byte[] buffer = new byte[BUFF_SIZE];
-                FMSEncodingStream stream = null;
-                Stream stream2 = null;
+                FMSEncodingStream encoder = null;
+                Stream fileStream = null;
                 long destBytes = 0L;
-                DateTime now = DateTime.Now;
-                DateTime time2 = now.AddMilliseconds((double) this.statusMsIntreval);
+                DateTime nextReport = DateTime.Now.AddMilliseconds(this.statusMsIntreval);
                 try
                 {
-                    stream = new FMSEncodingStream(outs, this.srcEncoding, this.destEncoding, this.destLineTerm);
-                    stream2 = new FileStream(this.fileToUpload.FullName, FileMode.Open, FileAccess.Read);
-                    int num3;
-                    while ((num3 = stream2.Read(buffer, 0, buffer.Length)) > 0)
+                    encoder = new FMSEncodingStream(outs, this.srcEncoding, this.destEncoding, this.destLineTerm);
+                    fileStream = new FileStream(this.fileToUpload.FullName, FileMode.Open, FileAccess.Read);
+                    int count;
+                    while ((count = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        if ((this.progressInd != null) && (DateTime.Now >= time2))
+                        if ((this.progressInd != null) && (DateTime.Now >= nextReport))
                         {
                             if (!this.progressInd.ReportProgress(this.clientObj, this.progressMsg, destBytes, this.dataLength.value, this.progressCurrentFile, this.progressTotalFiles))
                             {
-                                IOException exception = new IOException("User Cancel", this.cancelEx);
-                                throw exception;
+                                throw new IOException("User Cancel", this.cancelEx);
                             }
-                            time2 = DateTime.Now.AddMilliseconds((double) this.statusMsIntreval);
+                            nextReport = DateTime.Now.AddMilliseconds(this.statusMsIntreval);
                         }
-                        stream.Write(buffer, 0, num3);
-                        destBytes = stream.DestBytes;
+                        encoder.Write(buffer, 0, count);
+                        destBytes = encoder.DestBytes;
                     }
                     // The flush pushes out any buffered converted bytes, so the final count
                     // matches the length computed in advance.
-                    stream.Flush();
-                    destBytes = stream.DestBytes;
+                    encoder.Flush();
+                    destBytes = encoder.DestBytes;
                     if ((this.progressInd != null) && !this.progressInd.ReportProgress(this.clientObj, this.progressMsg, destBytes, this.dataLength.value, this.progressCurrentFile, this.progressTotalFiles))
                     {
-                        IOException exception2 = new IOException("User Cancel", this.cancelEx);
-                        throw exception2;
+                        throw new IOException("User Cancel", this.cancelEx);
                     }
                 }
                 finally
                 {
-                    if (stream2 != null)
+                    if (fileStream != null)
                     {
-                        stream2.Close();
+                        fileStream.Close();
                     }
                 }
             }

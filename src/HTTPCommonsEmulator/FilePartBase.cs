@@ -44,7 +44,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
         /// </summary>
         public long FileHeaderLength()
         {
-            return (((long) (((formdataStartBytes.Length + this.nameBytes.Length) + formdataContinue1Bytes.Length) + this.filenameBytes.Length)) + ((long) formdataContinue2.Length));
+            return formdataStartBytes.Length + this.nameBytes.Length + formdataContinue1Bytes.Length + this.filenameBytes.Length + formdataContinue2.Length;
         }
 
         /// <summary>

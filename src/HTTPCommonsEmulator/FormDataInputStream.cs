@@ -133,17 +133,17 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
         /// </summary>
         public static string getContentValue(string valueName, string targetStr)
         {
-            string str = null;
+            string result = null;
             int skip = 2;
             try
             {
-                string str2 = valueName.ToLower() + "=";
-                string str3 = valueName.ToLower() + ":";
-                string str4 = targetStr.ToLower();
+                string equalsKey = valueName.ToLower() + "=";
+                string colonKey = valueName.ToLower() + ":";
+                string lowerTarget = targetStr.ToLower();
 
                 // Matches with "; " or ", " in front are checked first, and the increment skips
                 // the separator. This prevents "name" from matching inside "filename".
-                int index = str4.IndexOf("; " + str2);
+                int index = lowerTarget.IndexOf("; " + equalsKey);
 
                 if (index > -1)
                 {
@@ -152,7 +152,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                 
                 if (index == -1)
                 {
-                    index = str4.IndexOf(", " + str2);
+                    index = lowerTarget.IndexOf(", " + equalsKey);
                     if (index > -1)
                     {
                         index++;
@@ -160,52 +160,52 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                 }
                 if (index == -1)
                 {
-                    index = str4.IndexOf(";" + str2);
+                    index = lowerTarget.IndexOf(";" + equalsKey);
                 }
                 if (index == -1)
                 {
-                    index = str4.IndexOf("," + str2);
+                    index = lowerTarget.IndexOf("," + equalsKey);
                 }
                 if (index == -1)
                 {
-                    index = str4.IndexOf(str3 + " ");
+                    index = lowerTarget.IndexOf(colonKey + " ");
                     if (index == -1)
                     {
-                        index = str4.IndexOf(str3);
+                        index = lowerTarget.IndexOf(colonKey);
                         skip = 1; // no space follows the colon
                     }
                 }
                 if (index > -1)
                 {
-                    int num2 = -1;
+                    int end = -1;
                     // Skips the name plus one separator character, plus the single space after it
                     // where there is one. For name="x" this is 4 + 2 characters from the '; ' position.
                     index += valueName.Length + skip;
                     if (targetStr[index].Equals('"'))
                     {
                         index++;
-                        num2 = targetStr.IndexOf("\"", index);
+                        end = targetStr.IndexOf("\"", index);
                     }
                     else
                     {
-                        num2 = targetStr.IndexOf(";", index + 1);
-                        if (num2 == -1)
+                        end = targetStr.IndexOf(";", index + 1);
+                        if (end == -1)
                         {
-                            num2 = targetStr.IndexOf(",", index + 1);
+                            end = targetStr.IndexOf(",", index + 1);
                         }
-                        if (num2 == -1)
+                        if (end == -1)
                         {
                             // paramter is last thing on string
-                            num2 = targetStr.Length;
+                            end = targetStr.Length;
                         }
                     }
-                    str = targetStr.Substring(index, num2 - index);
+                    result = targetStr.Substring(index, end - index);
                 }
             }
             catch
             {
             }
-            return str;
+            return result;
         }
     }
 }

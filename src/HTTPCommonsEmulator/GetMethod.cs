@@ -18,7 +18,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
         /// </summary>
         public override int ExecuteMethod(HttpClient client)
         {
-            for (int num = 2; num-- > 0; )
+            for (int attemptsLeft = 2; attemptsLeft-- > 0; )
             {
                 base.Response = null;
                 base.BuildRequest(client);
@@ -35,48 +35,48 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                     }
                     throw exception;
                 }
-                catch (WebException exception2)
+                catch (WebException webException)
                 {
                     if (FSCConstants.Logger.IsDebugEnabled)
                     {
-                        Console.WriteLine(exception2.GetType().Name + " Message:      " + exception2.Message);
-                        Console.WriteLine(exception2.GetType().Name + " Status Name:  " + exception2.Status.ToString("G"));
-                        Console.WriteLine(exception2.GetType().Name + " Status Value: " + exception2.Status.ToString("D"));
-                        Console.WriteLine(exception2.StackTrace);
+                        Console.WriteLine(webException.GetType().Name + " Message:      " + webException.Message);
+                        Console.WriteLine(webException.GetType().Name + " Status Name:  " + webException.Status.ToString("G"));
+                        Console.WriteLine(webException.GetType().Name + " Status Value: " + webException.Status.ToString("D"));
+                        Console.WriteLine(webException.StackTrace);
                     }
-                    if (((exception2.Status == WebExceptionStatus.KeepAliveFailure) || (exception2.Status == WebExceptionStatus.ConnectionClosed)) && (num > 0))
+                    if (((webException.Status == WebExceptionStatus.KeepAliveFailure) || (webException.Status == WebExceptionStatus.ConnectionClosed)) && (attemptsLeft > 0))
                     {
                         continue;
                     }
                     // An HTTP error status that comes with a response is returned as a status code
                     // instead of being thrown.
-                    base.Response = (HttpWebResponse)exception2.Response;
+                    base.Response = (HttpWebResponse)webException.Response;
                     if (base.Response == null)
                     {
-                        throw exception2;
+                        throw webException;
                     }
                 }
-                catch (IOException exception3)
+                catch (IOException ioException)
                 {
                     if (FSCConstants.Logger.IsDebugEnabled)
                     {
-                        Console.WriteLine(exception3.GetType().Name + " Message: " + exception3.Message);
-                        Console.WriteLine(exception3.StackTrace);
+                        Console.WriteLine(ioException.GetType().Name + " Message: " + ioException.Message);
+                        Console.WriteLine(ioException.StackTrace);
                     }
-                    if (num > 0)
+                    if (attemptsLeft > 0)
                     {
                         continue;
                     }
-                    throw exception3;
+                    throw ioException;
                 }
-                catch (InvalidOperationException exception4)
+                catch (InvalidOperationException invalidOperation)
                 {
                     if (FSCConstants.Logger.IsDebugEnabled)
                     {
-                        Console.WriteLine(exception4.GetType().Name + " Message: " + exception4.Message);
-                        Console.WriteLine(exception4.StackTrace);
+                        Console.WriteLine(invalidOperation.GetType().Name + " Message: " + invalidOperation.Message);
+                        Console.WriteLine(invalidOperation.StackTrace);
                     }
-                    throw exception4;
+                    throw invalidOperation;
                 }
                 break;
             }

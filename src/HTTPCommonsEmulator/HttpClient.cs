@@ -8,11 +8,11 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
     /// </summary>
     public class HttpClient
     {
-        public static int DEFAULT_HTTP_READ_WRITE_TIMEOUT_MS = 300000;
+        public static int DEFAULT_HTTP_READ_WRITE_TIMEOUT_MS = CommonsFSCWholeFileIOImpl.DEFAULT_READ_WRITE_TIMEOUT_MS;
         /// <summary>
         /// The default timeout is 604800000 ms, which is seven days.
         /// </summary>
-        public static int DEFAULT_HTTP_TIMEOUT_MS = 0x240c8400;
+        public static int DEFAULT_HTTP_TIMEOUT_MS = CommonsFSCWholeFileIOImpl.DEFAULT_TIMEOUT_MS;
         private int m_read_write_timeout_ms = DEFAULT_HTTP_READ_WRITE_TIMEOUT_MS;
         private int m_timeout_ms = DEFAULT_HTTP_TIMEOUT_MS;
         private System.Net.WebProxy m_proxy = System.Net.WebProxy.GetDefaultProxy();

@@ -251,7 +251,6 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
 
         protected bool Match(string s1, string s2)
         {
-            s1.CompareTo(s2);
             return s1.ToLower().Equals(s2.ToLower());
         }
     }

@@ -102,19 +102,19 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                 Console.WriteLine("Content-Length: " + Request.ContentLength);
             }
 
-            Stream outs1 = null;
+            Stream requestStream = null;
                 try
                 {
-                    outs1 = Request.GetRequestStream();
+                    requestStream = Request.GetRequestStream();
 
                     foreach (Part part in parts)
                     {
-                        part.SendData(outs1);
+                        part.SendData(requestStream);
                     }
 
                     if (FSCConstants.Logger.IsDebugEnabled)
                         Console.Write(endBoundary);
-                    outs1.Write(endBoundaryBytes, 0, endBoundaryLength);
+                    requestStream.Write(endBoundaryBytes, 0, endBoundaryLength);
                 }
                 catch (WebException ex)
                 {
@@ -184,9 +184,9 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                 {
                     // The request stream is closed on every path, including after a failure
                     // partway through the parts.
-                    if (outs1 != null)
+                    if (requestStream != null)
                     {
-                        outs1.Close();
+                        requestStream.Close();
                     }
                 }
         }
@@ -201,9 +201,9 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
             Int32 nHttpCode = 0;
             // Two attempts in total: the first try and one retry after a dropped connection or an
             // IOException.
-            Int32 initialConnfailtries = 2;
+            Int32 attemptsLeft = 2;
 
-            while (initialConnfailtries-- > 0)
+            while (attemptsLeft-- > 0)
             {
                 // Response and request are rebuilt on every attempt because a request stream that
                 // has been written cannot be reused.
@@ -250,7 +250,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                     {
                         // On the last attempt a dropped connection falls through and is handled
                         // like any other web failure.
-                        if (initialConnfailtries > 0)
+                        if (attemptsLeft > 0)
                             continue;       /* retry please */
                     }
                     // A WebException carrying an HTTP error response is not an error here; its
@@ -269,7 +269,7 @@ namespace com.garsato.fms.servercache.proxy.HTTPCommonsEmulator
                         Console.WriteLine(ex.StackTrace);
                     }
 
-                    if (initialConnfailtries > 0)
+                    if (attemptsLeft > 0)
                         continue;                   /* retry please */
 
                     throw ex;
