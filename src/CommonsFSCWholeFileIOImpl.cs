@@ -94,7 +94,7 @@ namespace com.garsato.fms.servercache.proxy
             HttpConstants.Localizer = localizer; 
         }	   
 
-        private LocaleMessage localizer = new LocaleMessage((CultureInfo) null);
+        private LocaleMessage localizer = new LocaleMessage(null);
 
         private long statusMs = DEFAULT_STATUS_INTERVAL;
 
@@ -426,16 +426,8 @@ namespace com.garsato.fms.servercache.proxy
                               InterfaceFSCWholeFileIOProgress progressIndicator, Object clientObject,
                               string[] fscServerURIs, string urlEncodedTicket, string fullPathToFile, string textEncoding)
         {
-        
-            string p = policy;
-            InterfaceFSCWholeFileIOProgress ipr = progressIndicator;
-            Object o = clientObject;
-            string[] fs = fscServerURIs;
-            string[] t;
-            {string[] temp =  { urlEncodedTicket };t = temp;}
-            string[] ft;
-            {string[] temp =  { fullPathToFile };ft = temp;}
-            return Upload(p, ipr, o, fs, t, ft, textEncoding)[0];
+            return Upload(policy, progressIndicator, clientObject, fscServerURIs,
+                          new string[] { urlEncodedTicket }, new string[] { fullPathToFile }, textEncoding)[0];
         }    
 
         /// <summary>
@@ -709,8 +701,8 @@ namespace com.garsato.fms.servercache.proxy
                     int writeCount = 0;
                     string contentType = method.GetResponseHeader("Content-Type").getValue();
 
-                    Stream is2 = method.GetResponseBodyAsStream();
-                    FormDataInputStream fdis = new FormDataInputStream(is2, contentType);
+                    Stream responseStream = method.GetResponseBodyAsStream();
+                    FormDataInputStream fdis = new FormDataInputStream(responseStream, contentType);
                     while (fdis.GetNextFormData())
                     {
                         // Form parts beyond n are ignored, so a reply with too many results cannot
@@ -858,13 +850,7 @@ namespace com.garsato.fms.servercache.proxy
         */
         public void Rollback(string[] fscServerURIs, string urlEncodedTicket, string volumeUID)
         {
-
-            string[] fs = fscServerURIs;
-            string[] t;
-            {string[] temp =  { urlEncodedTicket };t = temp;}
-            string[] v;
-            {string[] temp =  { volumeUID };v = temp;}
-            Rollback(fs, t, v);
+            Rollback(fscServerURIs, new string[] { urlEncodedTicket }, new string[] { volumeUID });
         }        
 
         /// <summary>
@@ -1061,8 +1047,8 @@ namespace com.garsato.fms.servercache.proxy
                     int writeCount = 0;
                     string contentType = method.GetResponseHeader("Content-Type").getValue();
                     
-                    Stream is2 = method.GetResponseBodyAsStream();
-                    FormDataInputStream fdis = new FormDataInputStream(is2, contentType);
+                    Stream responseStream = method.GetResponseBodyAsStream();
+                    FormDataInputStream fdis = new FormDataInputStream(responseStream, contentType);
                     while (fdis.GetNextFormData())
                     {
                         if (writeCount >= results.Length)
@@ -1414,11 +1400,10 @@ namespace com.garsato.fms.servercache.proxy
                     }
 
                     // Delete any local copy of the file...
-                    FileInfo fooFile = new FileInfo(fullPathToFile);
+                    FileInfo existingFile = new FileInfo(fullPathToFile);
                     // The output is opened with FileMode.CreateNew, which fails if the file
                     // exists, so any earlier local copy is deleted first.
-                    if(fooFile.Exists) { fooFile.Delete(); }
-                    fooFile = null;
+                    if(existingFile.Exists) { existingFile.Delete(); }
 
                     // The file is created only after a 200 reply and a readable ticket, so a
                     // failed request never replaces an existing local file.
@@ -1982,8 +1967,8 @@ namespace com.garsato.fms.servercache.proxy
                     int writeCount = 0;
                     string contentType = method.GetResponseHeader("Content-Type").getValue();
 
-                    Stream is2 = method.GetResponseBodyAsStream();
-                    FormDataInputStream fdis = new FormDataInputStream(is2, contentType);
+                    Stream responseStream = method.GetResponseBodyAsStream();
+                    FormDataInputStream fdis = new FormDataInputStream(responseStream, contentType);
                     while (fdis.GetNextFormData())
                     {
                         if (writeCount >= results.Length)
@@ -2192,7 +2177,6 @@ namespace com.garsato.fms.servercache.proxy
 
                 if (returnCode == HTTPCommonsEmulator.HttpStatus.SC_OK)
                 {
-                    string charSet = method.GetResponseCharSet();
                     returnString = method.GetResponseBodyAsString();
                 }
                 else if (returnCode == HTTPCommonsEmulator.HttpStatus.SC_NO_CONTENT)
@@ -2533,8 +2517,8 @@ namespace com.garsato.fms.servercache.proxy
                     
                     string contentType = method.GetResponseHeader("Content-Type").getValue();
 
-                    Stream is2 = method.GetResponseBodyAsStream();
-                    FormDataInputStream fdis = new FormDataInputStream(is2, contentType);
+                    Stream responseStream = method.GetResponseBodyAsStream();
+                    FormDataInputStream fdis = new FormDataInputStream(responseStream, contentType);
                     // Only the first form part is read. If it is not a success part, or the reply
                     // has no parts, the method returns null without an error.
                     if(fdis.GetNextFormData())

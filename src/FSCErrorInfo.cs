@@ -74,8 +74,7 @@ namespace com.garsato.fms.servercache.proxy
 
         public String GetLocalizableMsg(String param1)
         {
-            String localMsg = LocalizableMessage.PlaceMsgParams(this.textid, param1);
-            return localMsg;
+            return LocalizableMessage.PlaceMsgParams(this.textid, param1);
         }
 
     }
@@ -94,8 +93,7 @@ namespace com.garsato.fms.servercache.proxy
 
         public String GetLocalizableMsg(String param1, String param2)
         {
-            String localMsg = LocalizableMessage.PlaceMsgParams(this.textid, param1, param2);
-            return localMsg;
+            return LocalizableMessage.PlaceMsgParams(this.textid, param1, param2);
         }
 
     }
@@ -114,8 +112,7 @@ namespace com.garsato.fms.servercache.proxy
 
         public String GetLocalizableMsg(String param1, String param2, String param3)
         {
-            String localMsg = LocalizableMessage.PlaceMsgParams(this.textid, param1, param2, param3);
-            return localMsg;
+            return LocalizableMessage.PlaceMsgParams(this.textid, param1, param2, param3);
         }
 
     }
@@ -135,8 +132,7 @@ namespace com.garsato.fms.servercache.proxy
 
         public String GetLocalizableMsg(String param1, String param2, String param3, String param4)
         {
-            String localMsg = LocalizableMessage.PlaceMsgParams(this.textid, param1, param2, param3, param4);
-            return localMsg;
+            return LocalizableMessage.PlaceMsgParams(this.textid, param1, param2, param3, param4);
         }
 
     }
@@ -153,10 +149,9 @@ namespace com.garsato.fms.servercache.proxy
         {
         }
 
-        public String GetLocalizableMsg(String[] params_Renamed)
+        public String GetLocalizableMsg(String[] msgParams)
         {
-            String localMsg = LocalizableMessage.PlaceMsgParams(this.textid, params_Renamed);
-            return localMsg;
+            return LocalizableMessage.PlaceMsgParams(this.textid, msgParams);
         }
 
     }

@@ -15,7 +15,7 @@ namespace com.garsato.fms.servercache.proxy
         /// <summary>
         /// Returns a new instance on each read; as an ILogger it too drops every event.
         /// </summary>
-        public ILogger Logger => (ILogger)new NoOpLog();
+        public ILogger Logger => new NoOpLog();
 
         public string Name => nameof(NoOpLog);
         public ILoggerRepository Repository => null;
